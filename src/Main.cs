@@ -5,6 +5,9 @@ using LabFusion.SDK.Modules;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(GlobalNotifs.Main), "GlobalNotifs", "1.0.0", "Unknown")]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
+
 namespace GlobalNotifs
 {
     public class Main : MelonMod
