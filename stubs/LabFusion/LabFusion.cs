@@ -172,7 +172,7 @@ namespace LabFusion.Network
         public static void OnSpawnReceived(byte owner, string barcode) => SpawnedProps.Add(barcode);
     }
 
-    // What the player does through Fusion's own menu: host, join, spawn; and the host's kick.
+    // The player's own acts in the stand-in game (host, join, spawn), and the host's kick.
     public static class Lobby
     {
         private const byte HelloFrame = 0, PlayersFrame = 1, ModuleFrame = 2, SpawnFrame = 3, KickFrame = 4;
