@@ -122,14 +122,7 @@ namespace LabFusion.Network
 
     public class MessageRoute
     {
-        public readonly RelayType Type;
-        public readonly NetworkChannel Channel;
-
-        public MessageRoute(RelayType type, NetworkChannel channel)
-        {
-            Type = type;
-            Channel = channel;
-        }
+        public MessageRoute(RelayType type, NetworkChannel channel) { }
     }
 
     public static class NetworkInfo
@@ -165,11 +158,10 @@ namespace LabFusion.Network
 
     public static class SpawnResponder
     {
-        public static readonly List<string> SpawnedProps = new List<string>();
-
         // Called on every client in the server, the spawner's included, for each prop spawned.
+        // The stand-in game has no world to put the prop in; kept out of line so it can be patched.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void OnSpawnReceived(byte owner, string barcode) => SpawnedProps.Add(barcode);
+        public static void OnSpawnReceived(byte owner, string barcode) { }
     }
 
     // The player's own acts in the stand-in game (host, join, spawn), and the host's kick.
