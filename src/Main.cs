@@ -364,12 +364,19 @@ namespace GlobalNotifs
                     return;
                 }
 
+                // Without Fusion nothing can carry the message, so the sender is told it wasn't sent.
+                if (!FusionLoaded)
+                {
+                    LocalNotify("Not sent", "Fusion isn't installed.", NotificationType.WARNING);
+                    return;
+                }
+
                 // The name comes from the menu's current selection, not from targetId.
                 LocalNotify("Sent", "Message sent to " + SelectedTargetName + ".");
             }
 
-            // The local popup or confirmation has already been shown, so without Fusion the
-            // message is only ever seen on this machine.
+            // The local popup has already been shown, so without Fusion a lobby message is only
+            // ever seen on this machine.
             if (!FusionLoaded)
                 return;
 

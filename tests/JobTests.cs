@@ -109,6 +109,8 @@ namespace GlobalNotifs.Tests
             a.Expect("Debug: Fusion isn't installed.");
             a.Expect("Debug: Fusion isn't installed.");
             a.Do("back", "1 hi", "2").Expect("Lobby Message: hi");
+            a.Do("4", "4 1002", "5", "6 for B", "7");
+            Assert.DoesNotContain("Message sent", a.Expect("Not sent: Fusion isn't installed."));
         }
 
         [Fact]
