@@ -196,14 +196,14 @@ namespace GlobalNotifs
                 // A property wins over a field with the same name.
                 PropertyInfo property = type.GetProperty(
                     memberName,
-                    BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                    AnyInstance);
 
                 if (property != null)
                     return property.GetValue(target);
 
                 FieldInfo field = type.GetField(
                     memberName,
-                    BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                    AnyInstance);
 
                 if (field != null)
                     return field.GetValue(target);
@@ -229,7 +229,7 @@ namespace GlobalNotifs
             Type type = value.GetType();
 
             // 1) A readable, non-indexed string property whose name isn't key-ish
-            foreach (PropertyInfo property in type.GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+            foreach (PropertyInfo property in type.GetProperties(AnyInstance))
             {
                 if (property.PropertyType != typeof(string) || !property.CanRead || property.GetIndexParameters().Length > 0)
                     continue;
@@ -247,7 +247,7 @@ namespace GlobalNotifs
             }
 
             // 2) Zero-arg method returning a string whose name isn't key-ish
-            foreach (MethodInfo method in type.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+            foreach (MethodInfo method in type.GetMethods(AnyInstance))
             {
                 if (method.IsSpecialName || method.IsGenericMethodDefinition || method.ReturnType != typeof(string))
                     continue;
@@ -267,7 +267,7 @@ namespace GlobalNotifs
             }
 
             // 3) Zero-arg generic Get...<T>() method, called with T = string
-            foreach (MethodInfo method in type.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+            foreach (MethodInfo method in type.GetMethods(AnyInstance))
             {
                 if (!method.IsGenericMethodDefinition || method.GetGenericArguments().Length != 1)
                     continue;
