@@ -205,15 +205,14 @@ namespace GlobalNotifs
 
             foreach (ulong id in ids)
             {
-                ulong captured = id;
                 // Each button removes the ID it was made for, then rebuilds the page so that entry
                 // disappears.
                 WhitelistListPage.CreateFunction(
-                    $"{captured} (tap to remove)",
+                    $"{id} (tap to remove)",
                     Color.white,
                     () =>
                     {
-                        Whitelist.Remove(captured);
+                        Whitelist.Remove(id);
                         RefreshWhitelistList();
                     });
             }
@@ -298,9 +297,8 @@ namespace GlobalNotifs
 
         private static void UseTypedId()
         {
-            string value = TargetIdBox.Value;
             // Same rule as the whitelist box: numeric, non-zero, surrounding spaces ignored.
-            if (!ulong.TryParse(value?.Trim(), out ulong platformId) || platformId == 0)
+            if (!ulong.TryParse(TargetIdBox.Value?.Trim(), out ulong platformId) || platformId == 0)
             {
                 LocalNotify("Invalid ID", "Enter the numeric Steam ID (SteamID64).", NotificationType.WARNING);
                 return;
