@@ -32,10 +32,10 @@ namespace GlobalNotifs
             try
             {
                 // Kept in the game's UserData folder, created if it doesn't exist yet.
-                string loaderDir = Path.GetFullPath(Path.Combine(Application.dataPath, "..", "UserData"));
-                Directory.CreateDirectory(loaderDir);
+                string userDataDir = Path.GetFullPath(Path.Combine(Application.dataPath, "..", "UserData"));
+                Directory.CreateDirectory(userDataDir);
 
-                _path = Path.Combine(loaderDir, "GlobalNotifs_Whitelist.txt");
+                _path = Path.Combine(userDataDir, "GlobalNotifs_Whitelist.txt");
 
                 if (!File.Exists(_path))
                     return;
